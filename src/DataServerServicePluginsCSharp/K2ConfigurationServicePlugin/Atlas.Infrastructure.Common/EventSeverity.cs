@@ -1,0 +1,8 @@
+namespace Atlas.Infrastructure.Common
+{
+    public enum EventSeverity
+    {
+        Information,
+        Error
+    }
+}

@@ -1,0 +1,9 @@
+namespace Atlas.SoftwareConfiguration.DataServer.Shared
+{
+    public interface IDataPlugin
+    {
+        bool Initialize();
+
+        void UnInitialize();
+    }
+}
