@@ -57,7 +57,7 @@ namespace Atlas.SoftwareConfiguration.Services.Tests
                 key.SetValue(K2Configurator.PROXYDOMAIN_LABEL, "domain");
                 key.SetValue(K2Configurator.PROXYUSER_LABEL, "user");
                 key.SetValue(K2Configurator.PROXYPWD_LABEL, "secret");
-                key.SetValue("ProxyServer", "one");
+                key.SetValue(K2Configurator.PROXYSERVER_LABEL, "one");
                 key.SetValue("BackupProxyServer2", "two");
             }
             var configuration = _client.RetrieveK2ClientConfiguration();
