@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel.Composition.Hosting;
+using System.IO;
 using System.ServiceModel;
 using Atlas.SoftwareConfiguration.DataServer.Shared;
 using Atlas.SoftwareConfiguration.Services.Contracts;
@@ -98,6 +99,26 @@ namespace Atlas.SoftwareConfiguration.Services.Tests
             using (var key = ProxyKey())
             {
                 Assert.Equal(3, key.GetValue(K2Configurator.MANAGEEXTERNAL_LABEL));
+            }
+        }
+
+        [Fact]
+        public void FindsAWritableProxyShare()
+        {
+            // On Mono under Linux, \\share\Proxy names a folder in the working directory.
+            var share = Directory.CreateDirectory(@"\\share\Proxy");
+            using (var key = ProxyKey())
+            {
+                key.SetValue(K2Configurator.PROXYSERVER_LABEL, "share");
+            }
+            try
+            {
+                Assert.Equal(String.Empty, _client.CheckConnectionToProxyServer());
+                Assert.Empty(share.GetFiles());
+            }
+            finally
+            {
+                share.Delete(true);
             }
         }
 

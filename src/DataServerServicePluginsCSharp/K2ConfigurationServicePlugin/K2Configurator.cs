@@ -199,9 +199,11 @@ namespace Atlas.SoftwareConfiguration.Services
         {
             try
             {
-                // Attempt to get a list of security permissions from the folder. 
-                // This will raise an exception if the path is read only or do not have access to view the permissions. 
-                Directory.GetAccessControl(folderPath);
+                // Attempt to create a file in the folder, which is deleted again when it is closed. 
+                // This will raise an exception if the path is read only or do not have access to write to it. 
+                using (File.Create(Path.Combine(folderPath, Path.GetRandomFileName()), 1, FileOptions.DeleteOnClose))
+                {
+                }
                 return true;
             }
             catch (UnauthorizedAccessException)
