@@ -11,7 +11,7 @@ namespace Atlas.SoftwareConfiguration.Services
     public class K2ConfiguratorPlugin : IDataPlugin
     {
         private ServiceHost _svcHost;
-        private K2Configurator _svcType;
+        private K2Configurator _svcInstance;
 
         public bool Initialize()
         {
@@ -20,8 +20,8 @@ namespace Atlas.SoftwareConfiguration.Services
             {
                 LoggerHelper.WriteMessage("@ENTRYInitializing K2Configurator service.", EventSeverity.Information);
 
-                _svcType = new K2Configurator();
-                _svcHost = new ServiceHost(_svcType);
+                _svcInstance = new K2Configurator();
+                _svcHost = new ServiceHost(_svcInstance);
 
                 //Add our mapper, otherwise we will get some mapping issues between SW Config data server and Atlas infrastructure
                 var surrogate = new StringifiedEnumDataContractSurrogate(true);
