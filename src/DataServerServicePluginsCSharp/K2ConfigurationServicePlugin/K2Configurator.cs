@@ -141,7 +141,7 @@ namespace Atlas.SoftwareConfiguration.Services
             
             foreach (var server in configuration.ProxyServers)
             {
-                string folder = "\\\\" + server + "\\Proxy";
+                string folder = "\\\\" + server + "\\" + PROXYFOLDER;
                 if (Directory.Exists(folder))
                 {
                     if (!HasWriteAccessToFolder(folder))
